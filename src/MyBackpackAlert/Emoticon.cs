@@ -1,0 +1,33 @@
+using System;
+using UnityEngine;
+using Random = System.Random;
+
+namespace MyBackpackAlert;
+
+internal class Emoticon
+{
+    public static readonly string dagger = "  o-{===フ  ";
+
+
+    private static readonly string[] face = new[]
+    {
+        "(˶ᵔ ᵕ ᵔ˶)",
+        "(˵ •̀ ᴗ - ˵ )",
+        "(ᵕ • ᴗ •)",
+        "(*ˋᗣˊ)",
+        "(˶°ㅁ°)!!",
+        "(  •̀_•́)",
+        "(づ ᴗ _ᴗ)づ",
+        "(,,•᷄﹏\u200E•᷅,,)",
+        "(ᵕó_ò)",
+        "(•́ ᴖ •̀)",
+        "ヾ(  ╹◡╹)ﾉ"
+    };
+
+    private static readonly Random random = new();
+    public static string GetFace()
+    {
+        var n = random.Next(face.Length);
+        return face[n];
+    }
+}
