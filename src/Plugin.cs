@@ -377,7 +377,7 @@ public class Plugin : BaseUnityPlugin
     public static Dictionary<Guid, int> RegisterItem = new Dictionary<Guid, int>();
     public static float unregisterTime = 30f;
 
-    public static void Notification(string message, string color = "FFFFFF", bool sound = false)
+    public static void Notification(string message, string color = "FFFFFF", bool isFromMaster = false)
     {
         PlayerConnectionLog playerConnectionLog = FindFirstObjectByType<PlayerConnectionLog>();
         if (playerConnectionLog == null)
@@ -392,7 +392,7 @@ public class Plugin : BaseUnityPlugin
         if (addMessageMethod != null)
         {
             addMessageMethod.Invoke(playerConnectionLog, [notificationtext]);
-            if (playerConnectionLog.sfxJoin != null && sound)
+            if (playerConnectionLog.sfxJoin != null && isFromMaster)
             {   
                 playerConnectionLog.sfxJoin.Play();
             }

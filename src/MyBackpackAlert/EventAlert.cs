@@ -1,10 +1,9 @@
 using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using UnityEngine.Rendering;
-using Player = Photon.Realtime.Player;
 
 namespace MyBackpackAlert;
+using Player = Photon.Realtime.Player;
 
 internal class EventAlert
 {

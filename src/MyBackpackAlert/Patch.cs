@@ -5,7 +5,6 @@ using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
-using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using Zorro.Core;
 using Zorro.Core.Serizalization;

@@ -1,0 +1,133 @@
+// Stand-in for the Unity engine: objects, game objects and components, coroutines on game time, and scene loading.
+// Only what the plug-in calls, plus Time.Pass for the host to let game time pass.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        internal static readonly List<GameObject> Live = [];
+
+        public virtual string name { get; set; } = "";
+
+        public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>().FirstOrDefault();
+
+        internal static IEnumerable<T> FindAll<T>() => Live.SelectMany(gameObject => gameObject.Components).OfType<T>();
+
+        public static void Destroy(Object obj)
+        {
+            if (obj is GameObject gameObject)
+                Live.Remove(gameObject);
+            else if (obj is Component component)
+                component.gameObject.Components.Remove(component);
+        }
+    }
+
+    public class GameObject : Object
+    {
+        internal readonly List<Component> Components = [];
+
+        public GameObject(string name = "GameObject")
+        {
+            this.name = name;
+            Live.Add(this);
+        }
+
+        // Unity creates the component, then calls its Awake.
+        public T AddComponent<T>() where T : Component, new()
+        {
+            T component = new T { gameObject = this };
+            Components.Add(component);
+            component.GetType().GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                ?.Invoke(component, null);
+            return component;
+        }
+
+        public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject { get; internal set; }
+
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
+
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+    }
+
+    public class Behaviour : Component { }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            Coroutine coroutine = new(routine);
+            Coroutine.Step(coroutine);
+            return coroutine;
+        }
+
+        public void StopCoroutine(Coroutine routine) => Coroutine.Running.Remove(routine);
+    }
+
+    public class Coroutine
+    {
+        internal static readonly List<Coroutine> Running = [];
+        internal readonly IEnumerator Routine;
+        internal float WakeTime;
+
+        internal Coroutine(IEnumerator routine) => Routine = routine;
+
+        // Runs the routine to its next yield, and waits as long as it asks.
+        internal static void Step(Coroutine coroutine)
+        {
+            Running.Remove(coroutine);
+            if (!coroutine.Routine.MoveNext())
+                return;
+            coroutine.WakeTime = Time.time + (coroutine.Routine.Current is WaitForSeconds wait ? wait.Seconds : 0f);
+            Running.Add(coroutine);
+        }
+    }
+
+    public class WaitForSeconds(float seconds)
+    {
+        internal readonly float Seconds = seconds;
+    }
+
+    public static class Time
+    {
+        public static float time { get; private set; }
+
+        // The host's clock: lets game time pass, resuming each coroutine when its wait is over.
+        public static void Pass(float seconds)
+        {
+            float end = time + seconds;
+            while (Coroutine.Running.Where(c => c.WakeTime <= end).OrderBy(c => c.WakeTime).FirstOrDefault() is { } next)
+            {
+                time = Math.Max(time, next.WakeTime);
+                Coroutine.Step(next);
+            }
+            time = end;
+        }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public struct Scene(string name)
+    {
+        public string name { get; } = name;
+    }
+
+    public static class SceneManager
+    {
+        public static event Action<Scene, LoadSceneMode> sceneLoaded;
+
+        public static void LoadScene(string sceneName) => sceneLoaded?.Invoke(new Scene(sceneName), LoadSceneMode.Single);
+    }
+}
