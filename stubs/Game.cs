@@ -14,7 +14,7 @@ using Zorro.Core.Serizalization;
 public class Character : MonoBehaviour
 {
     public static Character localCharacter;
-    public static readonly List<Character> AllCharacters = [];
+    public static List<Character> AllCharacters => FindAll<Character>().ToList();
 
     public Player player;
     public CharacterData data = new();
@@ -33,7 +33,6 @@ public class Character : MonoBehaviour
         character.player = SpawnView(new GameObject($"Player: {owner.NickName}"), owner, 2).AddComponent<Player>();
         character.player.character = character;
         character.characterName = owner.NickName;
-        AllCharacters.Add(character);
         return character;
     }
 
@@ -159,10 +158,21 @@ public class BackpackSlot : ItemSlot
 
 public enum DataEntryKey { BackpackData }
 
-public class ItemInstanceData(Guid guid)
+// The game keeps each item's instance data by its guid, so that synced data is the item's own.
+public class ItemInstanceData
 {
-    public Guid guid = guid;
+    private static readonly Dictionary<Guid, ItemInstanceData> byGuid = [];
+
+    public Guid guid;
     private readonly Dictionary<DataEntryKey, object> entries = [];
+
+    public ItemInstanceData(Guid guid)
+    {
+        this.guid = guid;
+        byGuid[guid] = this;
+    }
+
+    internal static ItemInstanceData Get(Guid guid) => byGuid.TryGetValue(guid, out ItemInstanceData data) ? data : new(guid);
 
     internal T GetData<T>(DataEntryKey key) where T : new()
     {
@@ -271,7 +281,7 @@ public class InventorySyncData : IBinarySerializable
         internal static SlotData Read(BinaryReader reader) => new()
         {
             ItemID = reader.ReadUInt16(),
-            Data = reader.ReadBoolean() ? new ItemInstanceData(new Guid(reader.ReadBytes(16))) : null
+            Data = reader.ReadBoolean() ? ItemInstanceData.Get(new Guid(reader.ReadBytes(16))) : null
         };
     }
 
