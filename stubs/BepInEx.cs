@@ -70,7 +70,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        // Reads the file again, as BepInEx does when it changes on disk.
+        // Reads the file again after it was edited (the host's part).
         public void Reload()
         {
             Dictionary<(string, string), string> saved = ReadSaved();

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: objects, game objects and components, coroutines on game time, and scene loading.
-// Only what the plug-in calls, plus Time.Pass for the host to let game time pass.
+// Only what the plug-in calls, plus what the host needs: Destroy, and Time.Pass to let game time pass.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -59,9 +59,7 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
