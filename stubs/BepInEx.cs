@@ -55,16 +55,22 @@ namespace BepInEx.Configuration
     {
         private readonly List<(string Section, string Key, string Description, ConfigEntryBase Entry)> entries = [];
 
+        private Dictionary<(string, string), string> saved;
+
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath) => ConfigFilePath = Path.GetFullPath(configPath);
+        public ConfigFile(string configPath)
+        {
+            ConfigFilePath = Path.GetFullPath(configPath);
+            saved = ReadSaved();
+        }
 
         // The value saved in the file where there is one, else the default; the file then holds every bound entry.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             ConfigEntry<T> entry = new(defaultValue);
-            if (ReadSaved().TryGetValue((section, key), out string saved))
-                entry.SetText(saved);
+            if (saved.TryGetValue((section, key), out string text))
+                entry.SetText(text);
             entries.Add((section, key, description, entry));
             Save();
             return entry;
@@ -73,7 +79,7 @@ namespace BepInEx.Configuration
         // Reads the file again after it was edited (the host's part).
         public void Reload()
         {
-            Dictionary<(string, string), string> saved = ReadSaved();
+            saved = ReadSaved();
             foreach (var (section, key, _, entry) in entries)
                 if (saved.TryGetValue((section, key), out string text))
                     entry.SetText(text);

@@ -18,13 +18,7 @@ namespace UnityEngine
 
         internal static IEnumerable<T> FindAll<T>() => Live.SelectMany(gameObject => gameObject.Components).OfType<T>();
 
-        public static void Destroy(Object obj)
-        {
-            if (obj is GameObject gameObject)
-                Live.Remove(gameObject);
-            else if (obj is Component component)
-                component.gameObject.Components.Remove(component);
-        }
+        public static void Destroy(GameObject obj) => Live.Remove(obj);
     }
 
     public class GameObject : Object
