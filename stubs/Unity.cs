@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: objects, game objects and components, coroutines on game time, and scene loading.
 // Only what the plug-in calls, plus what the host needs: Destroy, and Time.Pass to let game time pass.
+// As in Unity, a destroyed object compares equal to null and its behaviours' coroutines stop.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,7 +19,21 @@ namespace UnityEngine
 
         internal static IEnumerable<T> FindAll<T>() => Live.SelectMany(gameObject => gameObject.Components).OfType<T>();
 
-        public static void Destroy(GameObject obj) => Live.Remove(obj);
+        public static void Destroy(GameObject obj)
+        {
+            Live.Remove(obj);
+            Coroutine.Running.RemoveAll(coroutine => ReferenceEquals(coroutine.Owner.gameObject, obj));
+        }
+
+        internal virtual bool Destroyed => false;
+
+        public static bool operator ==(Object a, Object b) => a is null || a.Destroyed ? b is null || b.Destroyed : ReferenceEquals(a, b);
+
+        public static bool operator !=(Object a, Object b) => !(a == b);
+
+        public override bool Equals(object other) => base.Equals(other);
+
+        public override int GetHashCode() => base.GetHashCode();
     }
 
     public class GameObject : Object
@@ -30,6 +45,8 @@ namespace UnityEngine
             this.name = name;
             Live.Add(this);
         }
+
+        internal override bool Destroyed => !Live.Contains(this);
 
         // Unity creates the component, then calls its Awake.
         public T AddComponent<T>() where T : Component, new()
@@ -50,6 +67,8 @@ namespace UnityEngine
 
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
+        internal override bool Destroyed => gameObject is not null && gameObject.Destroyed;
+
         public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
@@ -57,7 +76,7 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            Coroutine coroutine = new(routine);
+            Coroutine coroutine = new(routine, this);
             Coroutine.Step(coroutine);
             return coroutine;
         }
@@ -69,9 +88,10 @@ namespace UnityEngine
     {
         internal static readonly List<Coroutine> Running = [];
         internal readonly IEnumerator Routine;
+        internal readonly MonoBehaviour Owner;
         internal float WakeTime;
 
-        internal Coroutine(IEnumerator routine) => Routine = routine;
+        internal Coroutine(IEnumerator routine, MonoBehaviour owner) => (Routine, Owner) = (routine, owner);
 
         // Runs the routine to its next yield, and waits as long as it asks.
         internal static void Step(Coroutine coroutine)

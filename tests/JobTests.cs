@@ -110,9 +110,12 @@ public class JobTests : GameTest
     {
         EnterLevel();
 
+        Theirs.player.itemSlots[0].data = Item.Spawn<Item>("Compass", 12).data;
+        Theirs.player.EmptySlot(Optionable<byte>.Some(0)); // the other player drops their compass
         Yours.player.EmptySlot(Optionable<byte>.Some(3));
         Time.Pass(19);
         Assert.Equal(TheBackpack.data.guid, Plugin.RegisterBackpack);
+        Object.Destroy(Theirs.player.gameObject); // the other player leaves the room
         Time.Pass(11);
 
         Assert.Null(Plugin.RegisterBackpack);

@@ -325,7 +325,7 @@ internal class Patch
             // Initialize coroutine runner once
             if (coroutineRunner == null)
             {
-                coroutineRunner = __instance; // Player extends MonoBehaviour
+                coroutineRunner = Plugin.Instance; // lives as long as the game, unlike a player who may leave
             }
 
             if (!slot.IsNone)
