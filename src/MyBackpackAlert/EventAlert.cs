@@ -276,7 +276,6 @@ internal class EventAlert
 
         Plugin.Notification($"[Instantiate] {Plugin.AddColor(player.NickName, "FF6B6B")} : [ {cleanName} ]",
           color: "C0C0C0", false);
-        string name = Plugin.RemoveTags(player.NickName);
       }
 
       Plugin.Log.LogMessage($"Dangerous instantiation: {photonEvent.Sender} | {cleanName}");

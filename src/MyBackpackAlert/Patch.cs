@@ -174,7 +174,6 @@ internal class Patch
         {
             if (__instance != null && __instance.data != null)
             {
-                var dataEntryKey = __instance.data.guid;
                 Guid itemGuid = __instance.data.guid;
                 if (Plugin.RegisterItem.ContainsKey(itemGuid))
                 {
