@@ -287,7 +287,7 @@ internal class Patch
                         {
                             Plugin.Log.LogMessage(
                                 $"        Add Item : [Slot {backpackSlotID}] {_item.name} | {itemGuid}");
-                            Plugin.RegisterItem.Add(itemGuid, (int) backpackSlotID);
+                            Plugin.RegisterItem.Add(itemGuid, backpackSlotID);
                             return;
                         }
                     }
@@ -304,7 +304,7 @@ internal class Patch
                     if (!Plugin.RegisterItem.ContainsKey(itemGuid))
                     {
                         Plugin.Log.LogMessage($"        Add Item : [Slot {backpackSlotID}] {_item.name} | {itemGuid}");
-                        Plugin.RegisterItem.Add(itemGuid, (int) backpackSlotID);
+                        Plugin.RegisterItem.Add(itemGuid, backpackSlotID);
                     }
                 }
             }
