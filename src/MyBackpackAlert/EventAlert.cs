@@ -116,7 +116,7 @@ internal class EventAlert
 
         if (photonView != null && photonView.Owner != null)
         {
-          Player p = photonView.Owner;
+          Player owner = photonView.Owner;
           if (player != null && !player.IsMasterClient)
           {
             // 체크 1: 캐릭터 오브젝트인지 확인
@@ -125,7 +125,7 @@ internal class EventAlert
               Plugin.Notification(
                   $"{Plugin.AddColor("[CHARACTER DESTROY (204)]", "FF0000")} " +
                   $"{Plugin.AddColor(player?.NickName ?? $"Actor {sender}", "00FFFF")} tried to destroy " +
-                  $"{Plugin.AddColor(p?.NickName ?? "your", "00FFFF")}'s character!",
+                  $"{Plugin.AddColor(owner?.NickName ?? "your", "00FFFF")}'s character!",
                   "FFFF00",
                   isFromMaster: true
               );
@@ -139,7 +139,7 @@ internal class EventAlert
               Plugin.Notification(
                   $"{Plugin.AddColor("[PLAYER DESTROY (204)]", "FF0000")} " +
                   $"{Plugin.AddColor(player?.NickName ?? $"Actor {sender}", "00FFFF")} tried to destroy " +
-                  $"{Plugin.AddColor(p?.NickName ?? "your", "00FFFF")}'s player object!",
+                  $"{Plugin.AddColor(owner?.NickName ?? "your", "00FFFF")}'s player object!",
                   "FFFF00",
                   isFromMaster: true
               );
