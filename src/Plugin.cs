@@ -405,8 +405,7 @@ public class Plugin : BaseUnityPlugin
 
     public static string AddColor(string text, string color)
     {
-        string coloredtext = "<color=#"+color+">"+text+"</color>";
-        return coloredtext;
+        return "<color=#"+color+">"+text+"</color>";
     }
 
     public static string RemoveTags(string input)

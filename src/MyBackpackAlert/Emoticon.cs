@@ -27,7 +27,6 @@ internal class Emoticon
     private static readonly Random random = new();
     public static string GetFace()
     {
-        var n = random.Next(face.Length);
-        return face[n];
+        return face[random.Next(face.Length)];
     }
 }
